@@ -25,6 +25,8 @@ using System.Windows.Markup;
 using System.IO.Compression;
 using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
+using System.Linq;
+using static BriveTia.ValoresSeguros;
 
 namespace BriveTia
 {
@@ -33,6 +35,139 @@ namespace BriveTia
     /// </summary>
     public partial class MainWindow : Window
     {
+        private static readonly string rutaConfig = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "configuracion.json");
+        private readonly Configuracion miConfig = File.Exists(rutaConfig) ? JsonSerializer.Deserialize<Configuracion>(File.ReadAllText(rutaConfig)) ?? new Configuracion() : new Configuracion();
+        private readonly HttpClient httpClient = new HttpClient();
+        private string API_URL_TELEMETRY => miConfig.ServidorMids.TrimEnd('/') + "/telemetry";
+        private string API_URL_RADAR => miConfig.ServidorMids.TrimEnd('/') + "/radar";
+
+        private enum Definiciones { DatosVuelo }
+        private enum Peticiones { DatosVuelo }
+        private SimConnect? simConnect;
+        private readonly DispatcherTimer timerSimulador = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(100) };
+        private DatosVuelo misDatosVuelo;
+        private bool tengoTelemetria, esModoAwacs, esModoTrial, midsEnMarcha;
+
+        // Estado de combate que envía EnviarTelemetriaMids
+        private DateTime visualShootTimer, lastFlareTime, lastChaffTime;
+        private int impDisparo, impFlare, impChaff, impLock;
+        private string estadoRadar = "SEARCH";
+        private string? lockedTargetId;
+        private string MiBando => (CmbBando.SelectedItem as ComboBoxItem)?.Content as string ?? "";
+        private string tArma => (CmbArma.SelectedItem as ComboBoxItem)?.Content as string ?? "";
+        private bool ecmActivo => BtnEcm.IsChecked == true;
+
+        // Imagen del radar que guarda ActualizarRadarMids
+        private List<ContactoMids> contactosRadar = new List<ContactoMids>();
+        private BullseyeData? radarBullseye;
+        private Dictionary<string, SamData> radarSams = new Dictionary<string, SamData>();
+        private bool serverKill, serverMiss, soyMuerto;
+        private DateTime lastQraTriggerTime, qraAlertEndTime, finResultado;
+
+        public MainWindow()
+        {
+            InitializeComponent();
+            TxtCallsign.Text = miConfig.Callsign;
+            timerSimulador.Tick += (s, e) => simConnect?.ReceiveMessage();
+            var timerPantalla = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
+            timerPantalla.Tick += (s, e) => ActualizarPantalla();
+            timerPantalla.Start();
+            Closed += (s, e) => File.WriteAllText(rutaConfig, JsonSerializer.Serialize(miConfig));
+        }
+
+        private void TxtCallsign_TextChanged(object sender, TextChangedEventArgs e) => miConfig.Callsign = TxtCallsign.Text;
+
+        private void BtnConectarSim_Click(object sender, RoutedEventArgs e)
+        {
+            if (simConnect != null) return;
+            try
+            {
+                simConnect = new SimConnect("BriveTia", IntPtr.Zero, 0, null, 0);
+                foreach (var (variable, unidad) in new[] { ("PLANE LATITUDE", "degrees"), ("PLANE LONGITUDE", "degrees"), ("INDICATED ALTITUDE", "feet"),
+                    ("PLANE ALTITUDE", "feet"), ("PLANE ALT ABOVE GROUND", "feet"), ("AIRSPEED INDICATED", "knots"),
+                    ("PLANE HEADING DEGREES TRUE", "degrees"), ("PLANE PITCH DEGREES", "degrees"), ("PLANE BANK DEGREES", "degrees") })
+                    simConnect.AddToDataDefinition(Definiciones.DatosVuelo, variable, unidad, SIMCONNECT_DATATYPE.FLOAT64, 0, SimConnect.SIMCONNECT_UNUSED);
+                simConnect.RegisterDataDefineStruct<DatosVuelo>(Definiciones.DatosVuelo);
+                simConnect.OnRecvSimobjectData += (s, datos) =>
+                {
+                    misDatosVuelo = (DatosVuelo)datos.dwData[0];
+                    if (!tengoTelemetria) { tengoTelemetria = true; IniciarMids(); }
+                };
+                simConnect.OnRecvQuit += (s, datos) => DesconectarSimulador();
+                simConnect.RequestDataOnSimObject(Peticiones.DatosVuelo, Definiciones.DatosVuelo, SimConnect.SIMCONNECT_OBJECT_ID_USER,
+                    SIMCONNECT_PERIOD.SIM_FRAME, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
+                timerSimulador.Start();
+                TxtStatus.Text = "SIMULADOR CONECTADO";
+                TxtStatus.Foreground = Brushes.LimeGreen;
+            }
+            catch (System.Runtime.InteropServices.COMException)
+            {
+                simConnect = null;
+                TxtStatus.Text = "NO SE DETECTA EL SIMULADOR";
+            }
+        }
+
+        private void DesconectarSimulador()
+        {
+            timerSimulador.Stop();
+            simConnect?.Dispose();
+            simConnect = null;
+            tengoTelemetria = false;
+            TxtStatus.Text = "SIMULADOR DESCONECTADO";
+            TxtStatus.Foreground = Brushes.OrangeRed;
+        }
+
+        // Un solo par de bucles MIDS, que se arranca cuando hay telemetría o modo AWACS y no está ya en marcha.
+        private async void IniciarMids()
+        {
+            if (midsEnMarcha) return;
+            midsEnMarcha = true;
+            await Task.WhenAll(EnviarTelemetriaMids(), ActualizarRadarMids());
+            midsEnMarcha = false;
+            if (tengoTelemetria || esModoAwacs) IniciarMids();
+        }
+
+        private void ChkAwacs_Click(object sender, RoutedEventArgs e)
+        {
+            esModoAwacs = ChkAwacs.IsChecked == true;
+            if (esModoAwacs) IniciarMids();
+        }
+
+        private void BtnRadio_Click(object sender, RoutedEventArgs e) => new RadioWindow().Show();
+
+        private void BtnFire_Click(object sender, RoutedEventArgs e) { impDisparo = 1; visualShootTimer = DateTime.Now.AddSeconds(1); }
+        private void BtnFlare_Click(object sender, RoutedEventArgs e) { impFlare = 1; lastFlareTime = DateTime.Now; }
+        private void BtnChaff_Click(object sender, RoutedEventArgs e) { impChaff = 1; lastChaffTime = DateTime.Now; }
+
+        private void BtnLock_Click(object sender, RoutedEventArgs e)
+        {
+            if (estadoRadar == "LOCKED") { estadoRadar = "SEARCH"; lockedTargetId = null; BtnLock.Content = "LOCK"; }
+            else if (LstContactos.SelectedItem is ContactoMids contacto)
+            {
+                estadoRadar = "LOCKED"; lockedTargetId = contacto.callsign; impLock = 1;
+                BtnLock.Content = "UNLOCK " + contacto.callsign;
+            }
+        }
+
+        private void ActualizarPantalla()
+        {
+            string? seleccion = (LstContactos.SelectedItem as ContactoMids)?.callsign;
+            LstContactos.ItemsSource = contactosRadar;
+            LstContactos.SelectedItem = contactosRadar.Find(c => c.callsign == seleccion);
+            TxtBullseye.Text = radarBullseye == null ? "BULLSEYE: ---" : $"BULLSEYE: {radarBullseye.lat:F4} {radarBullseye.lng:F4}";
+            TxtSams.Text = string.Join("\n", radarSams.Select(s => $"SAM {s.Key} ({s.Value.faction}): {s.Value.lat:F4} {s.Value.lng:F4} R {s.Value.range:F0}"));
+            // KILL y MISS se muestran 3 s y su aviso del servidor se borra al mostrarlo.
+            if (serverKill || serverMiss)
+            {
+                TxtResultado.Text = serverKill ? "KILL" : "MISS";
+                if (serverKill) serverKill = false; else serverMiss = false;
+                finResultado = DateTime.Now.AddSeconds(3);
+            }
+            else if (DateTime.Now > finResultado) TxtResultado.Text = "";
+            TxtDerribado.Visibility = soyMuerto ? Visibility.Visible : Visibility.Collapsed;
+            TxtQra.Visibility = DateTime.Now < qraAlertEndTime ? Visibility.Visible : Visibility.Collapsed;
+        }
+
         private async Task EnviarTelemetriaMids()
         {
             while (tengoTelemetria || esModoAwacs)

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace BriveTia
+{
+    public partial class App : Application
+    {
+    }
+}
