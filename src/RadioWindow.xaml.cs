@@ -48,8 +48,11 @@ namespace BriveTia
             this.Closed += (s, e) => {
                 _escuchandoJoystick = false;
                 _conectadoEnRed = false;
+                _modoAsignacion = false;
                 waveIn?.StopRecording();
                 _udpClient?.Close();
+                waveOutR1?.Dispose();
+                waveOutR2?.Dispose();
             };
         }
 
@@ -135,26 +138,29 @@ namespace BriveTia
             _joystick = new Joystick(_directInput, deviceInstances[CmbJoystick.SelectedIndex].InstanceGuid);
             _joystick.Acquire();
             _escuchandoJoystick = true;
+            var joystick = _joystick;
 
             Task.Run(() => {
                 bool oldPtt1 = false, oldPtt2 = false;
-                while (_escuchandoJoystick)
+                while (_escuchandoJoystick && joystick == _joystick)
                 {
-                    _joystick.Poll();
-                    var state = _joystick.GetCurrentState();
+                    joystick.Poll();
+                    var state = joystick.GetCurrentState();
 
                     bool currentPtt1 = _pttRadio1 != -1 && state.Buttons[_pttRadio1];
                     bool currentPtt2 = _pttRadio2 != -1 && state.Buttons[_pttRadio2];
 
                     if (currentPtt1 && !oldPtt1 && !currentPtt2) Dispatcher.Invoke(() => AbrirTransmision(1));
-                    else if (!currentPtt1 && oldPtt1) Dispatcher.Invoke(CerrarTransmision);
+                    else if (!currentPtt1 && oldPtt1 && _radioActivaTx == 1) Dispatcher.Invoke(CerrarTransmision);
 
                     if (currentPtt2 && !oldPtt2 && !currentPtt1) Dispatcher.Invoke(() => AbrirTransmision(2));
-                    else if (!currentPtt2 && oldPtt2) Dispatcher.Invoke(CerrarTransmision);
+                    else if (!currentPtt2 && oldPtt2 && _radioActivaTx == 2) Dispatcher.Invoke(CerrarTransmision);
 
                     oldPtt1 = currentPtt1; oldPtt2 = currentPtt2;
                     System.Threading.Thread.Sleep(10);
                 }
+                joystick.Unacquire();
+                joystick.Dispose();
             });
         }
 
@@ -175,13 +181,14 @@ namespace BriveTia
         {
             _esServidor = true;
             _conectadoEnRed = true;
+            _udpClient?.Close();
             _udpClient = new UdpClient(PUERTO_RADIO);
 
             TxtStatus.Text = "CREANDO FRECUENCIA...";
             TxtCodigoSala.Text = await GenerarCodigoSalaAsync();
 
             PrepararAltavocesDuales();
-            IniciarEscuchaRed();
+            IniciarEscuchaRed(_udpClient);
             IniciarEscuchaJoystick();
             TxtStatus.Text = "SERVIDOR AWACS ACTIVO";
             TxtStatus.Foreground = Brushes.LimeGreen;
@@ -195,12 +202,13 @@ namespace BriveTia
                 _servidorEndPoint = new IPEndPoint(IPAddress.Parse(ip), PUERTO_RADIO);
                 _esServidor = false;
                 _conectadoEnRed = true;
+                _udpClient?.Close();
                 _udpClient = new UdpClient(0);
                 byte[] hola = Encoding.UTF8.GetBytes("HOLA");
                 _udpClient.Send(hola, hola.Length, _servidorEndPoint);
 
                 PrepararAltavocesDuales();
-                IniciarEscuchaRed();
+                IniciarEscuchaRed(_udpClient);
                 IniciarEscuchaJoystick();
                 TxtStatus.Text = "CONECTADO A AWACS";
                 TxtStatus.Foreground = Brushes.DeepSkyBlue;
@@ -208,16 +216,16 @@ namespace BriveTia
             catch { MessageBox.Show("Código cifrado inválido."); }
         }
 
-        private void IniciarEscuchaRed() => Task.Run(() => {
+        private void IniciarEscuchaRed(UdpClient udp) => Task.Run(() => {
             IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
-            while (_conectadoEnRed) {
+            while (_conectadoEnRed && udp == _udpClient) {
                 try {
-                    byte[] data = _udpClient!.Receive(ref remoteEP);
+                    byte[] data = udp.Receive(ref remoteEP);
 
                     if (_esServidor) {
-                        if (!_clientesConectados.Contains(remoteEP)) _clientesConectados.Add(remoteEP);
+                        lock (_clientesConectados) if (!_clientesConectados.Contains(remoteEP)) _clientesConectados.Add(remoteEP);
                         foreach (var cliente in _clientesConectados) {
-                            if (!cliente.Equals(remoteEP)) _udpClient.Send(data, data.Length, cliente);
+                            if (!cliente.Equals(remoteEP)) udp.Send(data, data.Length, cliente);
                         }
                     }
 
@@ -299,7 +307,7 @@ namespace BriveTia
                 Buffer.BlockCopy(args.Buffer, 0, datosEnviar, 1, args.BytesRecorded);
 
                 if (_esServidor) {
-                    foreach (var cliente in _clientesConectados) _udpClient!.Send(datosEnviar, datosEnviar.Length, cliente);
+                    lock (_clientesConectados) foreach (var cliente in _clientesConectados) _udpClient!.Send(datosEnviar, datosEnviar.Length, cliente);
                 }
                 else _udpClient!.Send(datosEnviar, datosEnviar.Length, _servidorEndPoint!);
             };
@@ -318,7 +326,7 @@ namespace BriveTia
 
             if (_conectadoEnRed) {
                 if (_esServidor) {
-                    foreach (var cliente in _clientesConectados) _udpClient!.Send(finalSignal, finalSignal.Length, cliente);
+                    lock (_clientesConectados) foreach (var cliente in _clientesConectados) _udpClient!.Send(finalSignal, finalSignal.Length, cliente);
                 } else {
                     _udpClient!.Send(finalSignal, finalSignal.Length, _servidorEndPoint!);
                 }
