@@ -1,6 +1,3 @@
-using System.Windows;
-using Microsoft.FlightSimulator.SimConnect;
-
 namespace BriveTia
 {
     // Modelo para los datos de cada aeronave del tráfico local
